@@ -1,0 +1,29 @@
+using Velbelix.PortMapping.Shared;
+
+namespace Velbelix.PortMapping.AdminClient;
+
+/// <summary>
+/// 映射列表项显示模型。
+/// </summary>
+public sealed class MappingItem
+{
+    private readonly MappingSummary _source;
+
+    public MappingItem(MappingSummary source)
+    {
+        _source = source;
+        State = _source.State;
+    }
+
+    public Guid Id => _source.Id;
+
+    public string Name => _source.Name;
+
+    public string Target => $"{_source.TargetHost}:{_source.TargetPort}";
+
+    public MappingMode Mode => _source.Mode;
+
+    public MappingApplicationType ApplicationType => _source.ApplicationType;
+
+    public TunnelState State { get; set; }
+}

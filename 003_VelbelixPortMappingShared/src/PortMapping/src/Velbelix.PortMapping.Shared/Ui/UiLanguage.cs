@@ -1,0 +1,8 @@
+namespace Velbelix.PortMapping.Shared;
+
+public enum UiLanguage
+{
+    English,
+    German,
+    Ukrainian
+}
