@@ -123,13 +123,13 @@ public partial class MainWindow : Window
     {
         var machine = MachinesList.SelectedItem as MachineItem;
         var mapping = MappingsGrid.SelectedItem as MappingItem;
-        var isReady = mapping is not null && mapping.State == TunnelState.Ready && _localEndpoint is not null;
-        ActivateButton.IsEnabled = machine?.Online == true && mapping?.Mode != TunnelMode.Off &&
-            mapping?.State is TunnelState.Idle or TunnelState.Failed;
+        var isReady = mapping is not null && mapping.State == TunnelState.Active && _localEndpoint is not null;
+        ActivateButton.IsEnabled = machine?.Online == true && mapping?.Mode != MappingMode.Disabled &&
+            mapping?.State is TunnelState.Stopped or TunnelState.Error;
         ActivateButton.Visibility = isReady ? Visibility.Collapsed : Visibility.Visible;
         ConnectButton.Visibility = isReady ? Visibility.Visible : Visibility.Collapsed;
-        StopButton.Visibility = mapping?.State is TunnelState.Requesting or TunnelState.Preparing or
-            TunnelState.Authorizing or TunnelState.WaitingClient or TunnelState.Ready ? Visibility.Visible : Visibility.Collapsed;
+        StopButton.Visibility = mapping?.State is TunnelState.StartRequested or TunnelState.Starting or
+            TunnelState.AgentReady or TunnelState.ClientReady or TunnelState.Active ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private async void Activate_Click(object sender, RoutedEventArgs e)
@@ -156,14 +156,14 @@ public partial class MainWindow : Window
             mapping.State = status.State;
             MappingsGrid.Items.Refresh();
             ActionStatus.Text = status.Message ?? $"Туннель: {status.State}";
-            if (status.State == TunnelState.Ready)
+            if (status.State == TunnelState.Active)
             {
                 _localEndpoint?.Dispose();
                 _localEndpoint = LocalTunnelEndpoint.Start();
                 ActionStatus.Text = $"Готово: 127.0.0.1:{_localEndpoint.Port}";
                 return;
             }
-            if (status.State is TunnelState.Idle or TunnelState.Failed or TunnelState.Closed) return;
+            if (status.State is TunnelState.Stopped or TunnelState.Error or TunnelState.Expired) return;
             await Task.Delay(750, timeout.Token);
         }
     }
@@ -186,7 +186,7 @@ public partial class MainWindow : Window
         _activeSessionId = null;
         _localEndpoint?.Dispose();
         _localEndpoint = null;
-        if (MappingsGrid.SelectedItem is MappingItem mapping) mapping.State = TunnelState.Idle;
+        if (MappingsGrid.SelectedItem is MappingItem mapping) mapping.State = TunnelState.Stopped;
         MappingsGrid.Items.Refresh();
         UpdateActions();
     }

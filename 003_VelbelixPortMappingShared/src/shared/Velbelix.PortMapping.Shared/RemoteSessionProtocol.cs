@@ -15,6 +15,8 @@ public sealed record RemoteSessionDecision(
     DateTimeOffset ExpiresAtUtc,
     string? Message = null);
 
+public sealed record RemoteSessionDecisionResult(string? RelayTicket);
+
 public sealed record UserDeviceRegistration(
     string DeviceCode,
     string DisplayName,

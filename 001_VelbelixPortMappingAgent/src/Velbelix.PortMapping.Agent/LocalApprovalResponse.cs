@@ -1,0 +1,5 @@
+using Velbelix.PortMapping.Shared;
+
+namespace Velbelix.PortMapping.Agent;
+
+public sealed record LocalApprovalResponse(bool Approved, RemoteCapability GrantedCapabilities);
