@@ -1,0 +1,2 @@
+// Stand-in for the Velbelix server (see StandInServer.cs).
+Velbelix.PortMapping.ServerStandIn.StandInServer.Create(args).Run();
