@@ -14,6 +14,7 @@ public static class Program
         builder.Services.AddSingleton<ILocalApprovalBroker, LocalApprovalBroker>();
         builder.Services.AddSingleton<UnattendedAccessPolicy>();
         builder.Services.AddSingleton<AgentScreenRelay>();
+        builder.Services.AddSingleton<AgentMappingRelay>();
         builder.Services.AddSingleton<IAgentControlChannel, AgentControlChannel>();
         builder.Services.AddHostedService<AgentWorker>();
         return builder.Build();

@@ -159,7 +159,7 @@ public partial class MainWindow : Window
             if (status.State == TunnelState.Active)
             {
                 _localEndpoint?.Dispose();
-                _localEndpoint = LocalTunnelEndpoint.Start();
+                _localEndpoint = LocalTunnelEndpoint.Start(_settingsStore.Load(), sessionId);
                 ActionStatus.Text = $"Готово: 127.0.0.1:{_localEndpoint.Port}";
                 return;
             }
