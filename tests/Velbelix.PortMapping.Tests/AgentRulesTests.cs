@@ -19,18 +19,18 @@ public sealed class AgentRulesTests
     {
         var policy = Policy(enabled: true, allowed: Everything & ~RemoteCapability.Terminal);
 
-        Assert.True(policy.TryAuthorize("correct horse", Everything, out var granted));
+        Assert.True(policy.TryAuthorize(TestHosts.AccessPassword, Everything, out var granted));
         Assert.Equal(Everything & ~(RemoteCapability.Terminal | RemoteCapability.Camera | RemoteCapability.Microphone), granted);
-        Assert.True(policy.TryAuthorize("correct horse", RemoteCapability.ViewScreen, out granted));
+        Assert.True(policy.TryAuthorize(TestHosts.AccessPassword, RemoteCapability.ViewScreen, out granted));
         Assert.Equal(RemoteCapability.ViewScreen, granted);
     }
 
     [Fact]
     public void Unattended_access_is_refused_without_settings_when_off_or_with_a_wrong_password()
     {
-        Assert.False(Policy(enabled: null, Everything).TryAuthorize("correct horse", RemoteCapability.ViewScreen, out var granted));
+        Assert.False(Policy(enabled: null, Everything).TryAuthorize(TestHosts.AccessPassword, RemoteCapability.ViewScreen, out var granted));
         Assert.Equal(RemoteCapability.None, granted);
-        Assert.False(Policy(enabled: false, Everything).TryAuthorize("correct horse", RemoteCapability.ViewScreen, out _));
+        Assert.False(Policy(enabled: false, Everything).TryAuthorize(TestHosts.AccessPassword, RemoteCapability.ViewScreen, out _));
         Assert.False(Policy(enabled: true, Everything).TryAuthorize("wrong horse", RemoteCapability.ViewScreen, out granted));
         Assert.Equal(RemoteCapability.None, granted);
     }
@@ -87,16 +87,7 @@ public sealed class AgentRulesTests
     {
         var path = Path.Combine(folder, Guid.NewGuid() + ".json");
         if (enabled is not null)
-        {
-            var salt = Guid.NewGuid().ToByteArray();
-            File.WriteAllText(path, JsonSerializer.Serialize(new
-            {
-                UnattendedAccessEnabled = enabled,
-                AllowedCapabilities = allowed,
-                PasswordSalt = Convert.ToBase64String(salt),
-                PasswordHash = Convert.ToBase64String(UnattendedAccessPolicy.HashPassword("correct horse", salt))
-            }));
-        }
+            TestHosts.SaveMachineSettings(path, enabled.Value, allowed);
         return new UnattendedAccessPolicy(Options.Create(new AgentOptions { MachineSettingsPath = path }), NullLogger<UnattendedAccessPolicy>.Instance);
     }
 

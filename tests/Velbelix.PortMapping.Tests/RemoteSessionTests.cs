@@ -18,7 +18,7 @@ public sealed class RemoteSessionTests
     public async Task Unattended_session_is_approved_with_the_allowed_features_and_its_frames_reach_the_server()
     {
         await using var hosts = await StartAsync(allowed: Screen | RemoteCapability.Camera);
-        var session = await RequestAsync(hosts, Screen | RemoteCapability.Camera | RemoteCapability.Terminal, "access-password");
+        var session = await RequestAsync(hosts, Screen | RemoteCapability.Camera | RemoteCapability.Terminal, TestHosts.AccessPassword);
         await using var screen = await OpenScreenAsync(session.Id);
 
         await WriteFrameAsync(screen, [0x02, .. "desktop ready"u8]);
@@ -60,7 +60,7 @@ public sealed class RemoteSessionTests
     public async Task Screen_relay_frames_screen_frames_to_the_server_and_control_messages_back_to_the_desktop()
     {
         await using var hosts = await StartAsync(allowed: Screen);
-        var session = await RequestAsync(hosts, Screen, "access-password");
+        var session = await RequestAsync(hosts, Screen, TestHosts.AccessPassword);
         await using var screen = await OpenScreenAsync(session.Id);
 
         await WriteFrameAsync(screen, [0x02, .. "first"u8]);
@@ -82,14 +82,7 @@ public sealed class RemoteSessionTests
     private static async Task<TestHosts> StartAsync(RemoteCapability allowed)
     {
         var hosts = await TestHosts.StartAsync();
-        var salt = Guid.NewGuid().ToByteArray();
-        await File.WriteAllTextAsync(Path.Combine(hosts.Folder, "machine.settings.json"), JsonSerializer.Serialize(new
-        {
-            UnattendedAccessEnabled = true,
-            AllowedCapabilities = allowed,
-            PasswordSalt = Convert.ToBase64String(salt),
-            PasswordHash = Convert.ToBase64String(UnattendedAccessPolicy.HashPassword("access-password", salt))
-        }));
+        TestHosts.SaveMachineSettings(Path.Combine(hosts.Folder, "machine.settings.json"), true, allowed);
         await hosts.StartAgentAsync("test-enrollment-key");
         return hosts;
     }

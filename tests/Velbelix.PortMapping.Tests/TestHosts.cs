@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Hosting;
 using Velbelix.PortMapping.Agent;
@@ -14,6 +15,7 @@ namespace Velbelix.PortMapping.Tests;
 public sealed class TestHosts : IAsyncDisposable
 {
     public const string AdminPassword = "admin-secret";
+    public const string AccessPassword = "correct horse";
     private readonly List<IHost> _agents = [];
 
     private TestHosts(WebApplication server, string folder, int relayPort)
@@ -65,6 +67,19 @@ public sealed class TestHosts : IAsyncDisposable
             await Task.Delay(100);
         }
         throw new TimeoutException("No machine in the directory met the condition.");
+    }
+
+    // Saves the machine settings as the desktop UI's "Постоянный доступ" panel does.
+    public static void SaveMachineSettings(string path, bool enabled, RemoteCapability allowed)
+    {
+        var salt = Guid.NewGuid().ToByteArray();
+        File.WriteAllText(path, JsonSerializer.Serialize(new
+        {
+            UnattendedAccessEnabled = enabled,
+            AllowedCapabilities = allowed,
+            PasswordSalt = Convert.ToBase64String(salt),
+            PasswordHash = Convert.ToBase64String(UnattendedAccessPolicy.HashPassword(AccessPassword, salt))
+        }));
     }
 
     public static int FreePort()
