@@ -245,18 +245,19 @@ public sealed class StandInServer
         var legId = Guid.NewGuid();
         try
         {
-            var id = new byte[16];
-            await connection.GetStream().ReadExactlyAsync(id, _stopping);
-            if (_agentLegs.TryRemove(new Guid(id), out var waiting))
+            var idBytes = new byte[16];
+            await connection.GetStream().ReadExactlyAsync(idBytes, _stopping);
+            var id = new Guid(idBytes);
+            if (_agentLegs.TryRemove(id, out var waiting))
             {
                 waiting.TrySetResult(connection);
                 return;
             }
             using (connection)
             {
-                if (!_tunnels.TryGetValue(new Guid(id), out var tunnel) || tunnel.Status.State != TunnelState.Active)
+                if (!_tunnels.TryGetValue(id, out var tunnel) || tunnel.Status.State != TunnelState.Active)
                 {
-                    _logger.LogWarning("Relay connection for unknown or stopped tunnel {TunnelId} closed", new Guid(id));
+                    _logger.LogWarning("Relay connection for unknown or stopped tunnel {TunnelId} closed", id);
                     return;
                 }
                 var agentLeg = new TaskCompletionSource<TcpClient>(TaskCreationOptions.RunContinuationsAsynchronously);
