@@ -72,6 +72,8 @@ public sealed class AgentRulesTests
         await store.SaveAsync(credential, CancellationToken.None);
 
         Assert.DoesNotContain("device-token", await File.ReadAllTextAsync(Path.Combine(folder, "agent.credential")));
+        if (!OperatingSystem.IsWindows())
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(Path.Combine(folder, "agent.credential")));
         Assert.Equal(credential, await store.LoadAsync(CancellationToken.None));
     }
 

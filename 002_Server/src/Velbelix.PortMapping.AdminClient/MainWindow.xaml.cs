@@ -17,6 +17,7 @@ public partial class MainWindow : Window
     private readonly ObservableCollection<MachineItem> _machines = new();
     private DirectoryResponse? _directory;
     private Guid? _activeSessionId;
+    private Guid? _activeMappingId;
     private LocalTunnelEndpoint? _localEndpoint;
 
     public MainWindow(MappingApiClient api, SecureCredentialStore credentials,
@@ -123,12 +124,13 @@ public partial class MainWindow : Window
     {
         var machine = MachinesList.SelectedItem as MachineItem;
         var mapping = MappingsGrid.SelectedItem as MappingItem;
-        var isReady = mapping is not null && mapping.State == TunnelState.Active && _localEndpoint is not null;
+        var isReady = mapping is not null && mapping.State == TunnelState.Active && _localEndpoint is not null &&
+            mapping.Id == _activeMappingId;
         ActivateButton.IsEnabled = machine?.Online == true && mapping?.Mode != MappingMode.Disabled &&
             mapping?.State is TunnelState.Stopped or TunnelState.Error;
         ActivateButton.Visibility = isReady ? Visibility.Collapsed : Visibility.Visible;
         ConnectButton.Visibility = isReady ? Visibility.Visible : Visibility.Collapsed;
-        StopButton.Visibility = mapping?.State is TunnelState.StartRequested or TunnelState.Starting or
+        StopButton.Visibility = mapping?.Id == _activeMappingId && mapping?.State is TunnelState.StartRequested or TunnelState.Starting or
             TunnelState.AgentReady or TunnelState.ClientReady or TunnelState.Active ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -141,6 +143,7 @@ public partial class MainWindow : Window
         {
             var response = await _api.CreateTunnelAsync(machine.Id, mapping.Id);
             _activeSessionId = response.SessionId;
+            _activeMappingId = mapping.Id;
             await PollUntilReadyAsync(response.SessionId, mapping);
         }
         catch (Exception ex) { ActionStatus.Text = "Ошибка: " + ex.Message; }
@@ -184,6 +187,7 @@ public partial class MainWindow : Window
         try { await _api.StopTunnelAsync(sessionId); ActionStatus.Text = "Туннель остановлен"; }
         catch (Exception ex) { ActionStatus.Text = "Ошибка остановки: " + ex.Message; }
         _activeSessionId = null;
+        _activeMappingId = null;
         _localEndpoint?.Dispose();
         _localEndpoint = null;
         if (MappingsGrid.SelectedItem is MappingItem mapping) mapping.State = TunnelState.Stopped;
