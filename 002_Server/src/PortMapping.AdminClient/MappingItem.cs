@@ -3,7 +3,7 @@ using Velbelix.PortMapping.Shared;
 namespace Velbelix.PortMapping.AdminClient;
 
 /// <summary>
-/// 映射列表项显示模型。
+/// Display model of a row in the mappings list.
 /// </summary>
 public sealed class MappingItem
 {

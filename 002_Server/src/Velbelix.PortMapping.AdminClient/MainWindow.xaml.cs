@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 using Velbelix.PortMapping.Shared;
 using Velbelix.RemoteDsk.UI;
 
@@ -44,9 +43,9 @@ public partial class MainWindow : Window
             PasswordBox.Password = saved.Password;
             RememberPasswordBox.IsChecked = true;
         }
-        var saved_token = _credentials.Load();
-        if (string.IsNullOrWhiteSpace(saved_token)) return;
-        _api.SetAccessToken(saved_token);
+        var savedToken = _credentials.Load();
+        if (string.IsNullOrWhiteSpace(savedToken)) return;
+        _api.SetAccessToken(savedToken);
         await ShowDirectoryAsync();
     }
 

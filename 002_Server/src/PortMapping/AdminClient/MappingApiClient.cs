@@ -22,7 +22,7 @@ public sealed class MappingApiClient
     {
         var client = new HttpClient { BaseAddress = new Uri(options.ServerUrl), Timeout = TimeSpan.FromSeconds(30) };
         if (!string.IsNullOrWhiteSpace(options.ApplicationKey))
-            client.DefaultRequestHeaders.Add("X-VELBELIX-Application-Key", options.ApplicationKey);
+            client.DefaultRequestHeaders.Add(ProtocolHeaders.ApplicationKey, options.ApplicationKey);
         return client;
     }
 

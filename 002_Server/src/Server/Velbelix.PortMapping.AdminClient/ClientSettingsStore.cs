@@ -52,7 +52,7 @@ public sealed class ClientSettingsStore
     }
 
     private static ClientOptions Defaults()
-        => new("remote.vendor.example", 443, 7443, string.Empty, System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "VELBELIX REMOTE DSK"));
+        => new("remote.vendor.example", 443, 7443, string.Empty, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "VELBELIX REMOTE DSK"));
 
     private static string? Protect(string value)
         => string.IsNullOrEmpty(value) ? string.Empty : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser));
